@@ -41,6 +41,18 @@ enum RuNumber
     Plural
 }
 
+sealed class RuAnalysis
+{
+    internal RuNumber Number;
+    internal int CaseMask;
+}
+
+sealed class AliasMeaning
+{
+    internal string Key;
+    internal List<RuAnalysis> Analyses = new List<RuAnalysis>();
+}
+
 static class RussianMorphology
 {
     internal const int AllCasesMask = 63;

@@ -288,7 +288,11 @@ namespace Q2ProXWeaponMenuRenamer
         /// </summary>
         private static Encoding DetectIniEncoding(string path)
         {
-            byte[] bytes = File.ReadAllBytes(path);
+            return DetectIniEncoding(File.ReadAllBytes(path));
+        }
+
+        internal static Encoding DetectIniEncoding(byte[] bytes)
+        {
             if (bytes.Length >= 3 && bytes[0] == 0xef && bytes[1] == 0xbb && bytes[2] == 0xbf)
                 return new UTF8Encoding(true);
             try
