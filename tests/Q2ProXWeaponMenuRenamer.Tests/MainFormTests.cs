@@ -88,8 +88,10 @@ namespace Q2ProXWeaponMenuRenamer.Tests
                 Assert.Equal(new[] { "Error: The selected Quake II folder does not exist:\r\n" + missing }, messages);
                 Assert.Contains("GamePath=", Ini(exe));
 
-                form.UseFolder(Path.Combine(game.Path, "baseq2", "q2pro-x"));
-                Assert.Equal(1, messages.Count);
+                form.Show();
+                form.GamePathBox.Text = Path.Combine(game.Path, "baseq2", "q2pro-x");
+                form.ApplyPathButton.PerformClick();
+                Assert.Single(messages);
                 Assert.Equal("Active game folder: " + Path.Combine(game.Path, "baseq2") + "\r\nMenu files found: 2", form.StatusLabel.Text);
                 Assert.Contains("GamePath=" + Path.Combine(game.Path, "baseq2", "q2pro-x"), Ini(exe));
             }
@@ -104,11 +106,14 @@ namespace Q2ProXWeaponMenuRenamer.Tests
                 form.ChangeLanguage(InterfaceLanguageMode.English);
                 string menu = exe.Write("q2pro.menu", MenuEngineTests.English, Encoding.UTF8);
                 string[] ini = Ini(exe);
-                form.Grid.Rows[1].Cells[2].Value = "Boom\"stick";
+                foreach (string bad in new[] { " ", new string('x', 65), "Boom\\stick" })
+                {
+                    form.Grid.Rows[1].Cells[2].Value = bad;
+                    form.ApplyNames();
+                }
 
-                form.ApplyNames();
-
-                Assert.Equal(new[] { "Error: Shotgun: quotes, backslashes and line breaks are not allowed." }, messages);
+                Assert.Equal(new[] { "Error: Shotgun: the name is empty.", "Error: Shotgun: maximum length is 64 characters.",
+                    "Error: Shotgun: quotes, backslashes and line breaks are not allowed." }, messages);
                 Assert.Equal(ini, Ini(exe));
                 Assert.Equal(MenuEngineTests.English, File.ReadAllText(menu));
             }
@@ -124,11 +129,12 @@ namespace Q2ProXWeaponMenuRenamer.Tests
                 string menu = exe.Write("q2pro.menu", MenuEngineTests.English, Encoding.UTF8);
                 form.Grid.Rows[1].Cells[2].Value = " Boomstick ";
 
-                form.ApplyNames();
+                form.Show();
+                form.ApplyButton.PerformClick();
                 Assert.Contains("Boomstick style", File.ReadAllText(menu));
                 Assert.Contains("en=Boomstick", Ini(exe));
 
-                form.RestoreNames();
+                form.RestoreButton.PerformClick();
                 Assert.Equal(MenuEngineTests.English, File.ReadAllText(menu));
                 Assert.Equal(new[] {
                     "Apply completed: Files changed: 1, labels replaced: 4\r\nNew build baseline: q2pro.menu\r\nChanged: q2pro.menu (labels: 4)",
@@ -144,7 +150,8 @@ namespace Q2ProXWeaponMenuRenamer.Tests
                 exe.Write(IniStore.FileName, "[General]\r\nInterfaceLanguage=en\r\n[Railgun]\r\nen=Rail Rifle\r\n", Encoding.UTF8);
                 using (MainForm form = Open(exe))
                 {
-                    form.ResetNames();
+                    form.Show();
+                    form.ResetButton.PerformClick();
 
                     Assert.Equal("Railgun", form.Grid.Rows[9].Cells[2].Value);
                     Assert.Contains("en=Rail Rifle", Ini(exe));

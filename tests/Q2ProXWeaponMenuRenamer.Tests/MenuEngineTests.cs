@@ -18,7 +18,7 @@ namespace Q2ProXWeaponMenuRenamer.Tests
             "toggle \"Подсветка дробовика\" a\r\n" +
             "action \"Атака с дробовиком\" \"use дробовик\"\r\n" +
             "range \"ДРОБОВИКИ\" n 0 2 1\r\n" +
-            "values \"Выбор\" w \"Дробовик\" \"Бластер\"\r\n";
+            "values \"Выбор\" w \"Дробовик\" \"О дробовике\"\r\n";
         static readonly Encoding Utf8 = new UTF8Encoding(false);
         static readonly Encoding Cp1251 = Encoding.GetEncoding(1251);
         static readonly UiText Text = new UiText(InterfaceLanguageMode.English);
@@ -42,7 +42,7 @@ namespace Q2ProXWeaponMenuRenamer.Tests
 
                 List<string> log = MenuEngine.Apply(game.Path, Names("Обрез", "Boomstick"), Text);
 
-                Assert.Equal("Files changed: 2, labels replaced: 8", log[0]);
+                Assert.Equal("Files changed: 2, labels replaced: 9", log[0]);
                 Assert.Contains("Changed: q2pro.menu (labels: 4)", log);
                 Assert.Equal(
                     "title \"Weapons\"\n" +
@@ -54,7 +54,7 @@ namespace Q2ProXWeaponMenuRenamer.Tests
                     "toggle \"Подсветка обреза\" a\r\n" +
                     "action \"Атака с обрезом\" \"use дробовик\"\r\n" +
                     "range \"ОБРЕЗЫ\" n 0 2 1\r\n" +
-                    "values \"Выбор\" w \"Обрез\" \"Бластер\"\r\n", Read(ru, Cp1251));
+                    "values \"Выбор\" w \"Обрез\" \"Об обрезе\"\r\n", Read(ru, Cp1251));
 
                 MenuEngine.Apply(game.Path, Names("Дробаш", "Scattergun"), Text);
                 Assert.StartsWith("title \"Weapons\"\npairs \"Scattergun style\" sg \"Scattergun\"", Read(en, Utf8));
@@ -88,11 +88,11 @@ namespace Q2ProXWeaponMenuRenamer.Tests
         {
             using (var game = new TempFolder())
             {
-                string menu = game.Write("q2pro.menu", "\uFEFFtitle \"Бластер и дробовик\"\n", Utf8);
+                string menu = game.Write("q2pro.menu", "\uFEFFtitle \"Пулемет и дробовик\"\n", Utf8);
 
                 MenuEngine.Apply(game.Path, Names("Обрез", "Shotgun"), Text);
 
-                Assert.Equal(new UTF8Encoding(true).GetBytes("\uFEFFtitle \"Бластер и обрез\"\n"), File.ReadAllBytes(menu));
+                Assert.Equal(new UTF8Encoding(true).GetBytes("\uFEFFtitle \"Пулемет и обрез\"\n"), File.ReadAllBytes(menu));
             }
         }
 
