@@ -415,7 +415,7 @@ static class RussianMorphology
         return "гкхжчшщц".IndexOf(stem[stem.Length - 1]) >= 0;
     }
 
-    static bool ContainsCyrillic(string value)
+    internal static bool ContainsCyrillic(string value)
     {
         return CyrillicRegex.IsMatch(value);
     }

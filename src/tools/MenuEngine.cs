@@ -12,7 +12,6 @@ namespace Q2ProXWeaponMenuRenamer
     internal static class MenuEngine
     {
         private static readonly Regex MenuFileRegex = new Regex(@"^q2pro.*\.menu(2|\.ru)?$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-        private static readonly Regex CyrillicRegex = new Regex(@"[А-Яа-яЁё]", RegexOptions.CultureInvariant);
         private static readonly string[] NamedCommands = { "range", "pairs", "values", "strings", "toggle", "bind", "action", "field", "imagevalues" };
 
         internal static List<string> FindMenus(string folder)
@@ -211,7 +210,7 @@ namespace Q2ProXWeaponMenuRenamer
                     int end = text.IndexOfAny(new[] { '"', '\n' }, i + 1);
                     if (end < 0) end = text.Length;
                     string value = text.Substring(i + 1, end - i - 1);
-                    var span = new QuoteSpan { Start = i + 1, End = end, Value = value, Ru = CyrillicRegex.IsMatch(value) };
+                    var span = new QuoteSpan { Start = i + 1, End = end, Value = value, Ru = RussianMorphology.ContainsCyrillic(value) };
                     spans.Add(span);
                     line.Add(span);
                     i = end < text.Length && text[end] == '"' ? end + 1 : end;
