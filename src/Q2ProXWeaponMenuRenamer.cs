@@ -225,13 +225,13 @@ static class RussianMorphology
         if (number == RuNumber.Plural)
             return InflectNounPlural(lower, grammaticalCase);
 
-        if (grammaticalCase == RuCase.Nominative || grammaticalCase == RuCase.Accusative)
+        if (grammaticalCase == RuCase.Nominative)
             return lower;
 
         if (lower.EndsWith("ия"))
         {
             string stem = lower.Substring(0, lower.Length - 2);
-            return Pick(grammaticalCase, lower, stem + "ии", stem + "ии", lower, stem + "ией", stem + "ии");
+            return Pick(grammaticalCase, lower, stem + "ии", stem + "ии", stem + "ию", stem + "ией", stem + "ии");
         }
         if (lower.EndsWith("ие"))
         {
@@ -348,10 +348,10 @@ static class RussianMorphology
         if (lower.EndsWith("ый") || lower.EndsWith("ой") || lower.EndsWith("ий"))
         {
             string stem = lower.Substring(0, lower.Length - 2);
-            bool soft = lower.EndsWith("ий");
+            bool soft = lower.EndsWith("ий") && "гкх".IndexOf(stem.LastOrDefault()) < 0;
             if (number == RuNumber.Plural)
                 return AdjectivePlural(stem, soft, grammaticalCase);
-            return Pick(grammaticalCase, lower, stem + (soft ? "его" : "ого"), stem + (soft ? "ему" : "ому"), lower, stem + (soft ? "им" : "ым"), stem + (soft ? "ем" : "ом"));
+            return Pick(grammaticalCase, lower, stem + (soft ? "его" : "ого"), stem + (soft ? "ему" : "ому"), lower, stem + (soft || NeedsI(stem) ? "им" : "ым"), stem + (soft ? "ем" : "ом"));
         }
         if (lower.EndsWith("ая") || lower.EndsWith("яя"))
         {
@@ -368,7 +368,7 @@ static class RussianMorphology
             bool soft = lower.EndsWith("ее");
             if (number == RuNumber.Plural)
                 return AdjectivePlural(stem, soft, grammaticalCase);
-            return Pick(grammaticalCase, lower, stem + (soft ? "его" : "ого"), stem + (soft ? "ему" : "ому"), lower, stem + (soft ? "им" : "ым"), stem + (soft ? "ем" : "ом"));
+            return Pick(grammaticalCase, lower, stem + (soft ? "его" : "ого"), stem + (soft ? "ему" : "ому"), lower, stem + (soft || NeedsI(stem) ? "им" : "ым"), stem + (soft ? "ем" : "ом"));
         }
         if (lower.EndsWith("ые") || lower.EndsWith("ие"))
         {
@@ -381,6 +381,7 @@ static class RussianMorphology
 
     static string AdjectivePlural(string stem, bool soft, RuCase grammaticalCase)
     {
+        soft = soft || NeedsI(stem);
         string nominative = stem + (soft ? "ие" : "ые");
         if (grammaticalCase == RuCase.Nominative || grammaticalCase == RuCase.Accusative)
             return nominative;
@@ -412,7 +413,7 @@ static class RussianMorphology
     {
         if (string.IsNullOrEmpty(stem))
             return false;
-        return "гкхжчшщц".IndexOf(stem[stem.Length - 1]) >= 0;
+        return "гкхжчшщ".IndexOf(stem[stem.Length - 1]) >= 0;
     }
 
     internal static bool ContainsCyrillic(string value)

@@ -63,6 +63,32 @@ namespace Q2ProXWeaponMenuRenamer.Tests
         }
 
         [Fact]
+        public void ApplyInflectsAccusativeNounsAdjectivesAndStemsInTs()
+        {
+            using (var game = new TempFolder())
+            {
+                string menu = game.Write("q2pro.menu",
+                    "toggle \"Выбрать гранату\" a\n" +
+                    "toggle \"Подсветка ракетницы\" b\n" +
+                    "toggle \"Подсветка дробовика\" c\n" +
+                    "action \"Атака с дробовиком\" \"use shotgun\"\n" +
+                    "range \"Дробовики\" n 0 2 1\n", Utf8);
+                Dictionary<string, WeaponNames> names = Names("Легкий обрез", "Boomstick");
+                names["HandGrenade"] = new WeaponNames { Ru = "Молния", En = "Lightning" };
+                names["RocketLauncher"] = new WeaponNames { Ru = "Базука", En = "Bazooka" };
+
+                MenuEngine.Apply(game.Path, names, Text);
+
+                Assert.Equal(
+                    "toggle \"Выбрать молнию\" a\n" +
+                    "toggle \"Подсветка базуки\" b\n" +
+                    "toggle \"Подсветка легкого обреза\" c\n" +
+                    "action \"Атака с легким обрезом\" \"use shotgun\"\n" +
+                    "range \"Легкие обрезы\" n 0 2 1\n", Read(menu, Utf8));
+            }
+        }
+
+        [Fact]
         public void ApplyTakesANewBuildAsBaselineAndLeavesReadOnlyFiles()
         {
             using (var game = new TempFolder())
