@@ -68,11 +68,11 @@ static class RussianMorphology
 
     internal static IEnumerable<KeyValuePair<string, RuAnalysis>> GenerateForms(string lemma)
     {
-        for (int nIndex = 0; nIndex < 2; nIndex++)
+        for (int numberIndex = 0; numberIndex < 2; numberIndex++)
         {
             for (int caseIndex = 0; caseIndex < 6; caseIndex++)
             {
-                RuNumber number = (RuNumber)nIndex;
+                RuNumber number = (RuNumber)numberIndex;
                 RuCase grammaticalCase = (RuCase)caseIndex;
                 string form = InflectPhrase(lemma, grammaticalCase, number);
                 yield return new KeyValuePair<string, RuAnalysis>(form, new RuAnalysis { Number = number, CaseMask = 1 << caseIndex });
@@ -213,8 +213,8 @@ static class RussianMorphology
     static string InflectNoun(string original, RuCase grammaticalCase, RuNumber number)
     {
         string lower = original.ToLowerInvariant();
-        bool fullCaps = original.Any(char.IsDigit) || (original.Where(char.IsLetter).Count() >= 2 && original.Where(char.IsLetter).All(char.IsUpper)) || (lower.EndsWith("и") || lower.EndsWith("ы") || lower.EndsWith("у") || lower.EndsWith("ю") || lower.EndsWith("э"));
-        if (fullCaps)
+        bool indeclinable = original.Any(char.IsDigit) || (original.Where(char.IsLetter).Count() >= 2 && original.Where(char.IsLetter).All(char.IsUpper)) || (lower.EndsWith("и") || lower.EndsWith("ы") || lower.EndsWith("у") || lower.EndsWith("ю") || lower.EndsWith("э"));
+        if (indeclinable)
             return original;
 
         string[] irregular;
